@@ -1,4 +1,5 @@
 using cybevo;
+using StringLogger = cybevo.StringLogger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -37,7 +38,7 @@ namespace SimpleGuiUpdater
         private static void processConfig1(XmlDocument readconf, XmlDocument difconf, string outFileName)
         {
             Dictionary<string, Difkey> rozdielconf = ReadDiffFile(difconf);
-            ProcessConfigFile(readconf, rozdielconf, outFileName);
+            ProcessConfigFile(readconf, rozdielconf, outFileName, difconf.DocumentElement.Name.ToLower());
         }
 
         private static Dictionary<string, Difkey> ReadDiffFile(XmlDocument difconf)
@@ -78,13 +79,15 @@ namespace SimpleGuiUpdater
             return rozdielconf;
         }
 
-        private static void ProcessConfigFile(XmlDocument readconf, Dictionary<string, Difkey> rozdielconf, string outFileName)
+        private static void ProcessConfigFile(XmlDocument readconf, Dictionary<string, Difkey> rozdielconf, string outFileName, string section)
         {
             Difkey key;
             string s_clenotvory;
 
             foreach (XmlNode node in readconf.DocumentElement.ChildNodes)
             {
+                // A diff changes only the section that it is named after.
+                if (node.Name.ToLower() != section) continue;
                 if (node.Name.ToLower() == "appsettings")
                 {
                     if (node.HasChildNodes)

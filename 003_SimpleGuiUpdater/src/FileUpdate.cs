@@ -1,4 +1,5 @@
 using cybevo;
+using StringLogger = cybevo.StringLogger;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

@@ -1,5 +1,6 @@
 using cybevo;
 using SslCertBinding.Net;
+using StringLogger = cybevo.StringLogger;
 using System;
 using System.IO;
 using System.Linq;
