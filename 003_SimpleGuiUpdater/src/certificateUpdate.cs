@@ -46,7 +46,7 @@ namespace SimpleGuiUpdater
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection col = store.Certificates;
+                X509Certificate2Collection col = new X509Certificate2Collection(store.Certificates);
                 store.Close();
                 return col;
             }
