@@ -58,8 +58,13 @@ namespace Tests
         public void UpdateRollsBackWhenAFileCannotBeDownloaded()
         {
             Files.Write(target, "a.txt", "old");
-            Assert.False(Update(Serve("a.txt", "new"), "missing.txt=00"));
+            Files.Write(target, "app.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /></appSettings></configuration>");
+            Assert.False(Update(Serve("a.txt", "new"),
+                Serve("app.diff", "<appSettings><AC><add key=\"a\" value=\"2\" /></AC></appSettings>") + "=F=app.config",
+                "missing.txt=00"));
             Assert.Equal("old", Local("a.txt"));
+            Assert.Contains("value=\"1\"", Local("app.config"));
+            Assert.Null(Local("app.diff"));
         }
 
         [Fact]

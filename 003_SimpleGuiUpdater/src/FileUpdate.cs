@@ -115,8 +115,10 @@ namespace SimpleGuiUpdater
             {
                 Files.ToList().ForEach(file =>
                 {
-                    string localfile = CombineWithin(basepath, file.Name);
-                    string backupfile = CombineWithin(backuppath, file.Name);
+                    // A config update backs up the config that it merges into, not the diff.
+                    string name = file.ConfigUpdate ? file.Parameter : file.Name;
+                    string localfile = CombineWithin(basepath, name);
+                    string backupfile = CombineWithin(backuppath, name);
                     if (File.Exists(backupfile))
                     {
                         StringLogger.Logger.Info("Rolling back file {0}", file.Name);
