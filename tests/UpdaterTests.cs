@@ -1,4 +1,5 @@
 using DllLoader;
+using Microsoft.Win32;
 using SimpleGuiUpdater;
 using System;
 using System.IO;
@@ -44,7 +45,8 @@ namespace Tests
                 Serve("same.txt", "same"),
                 Serve("kept.txt", "theirs") + "=K",
                 Serve("app.diff", "<appSettings><AC><add key=\"a\" value=\"2\" /></AC></appSettings>") + "=F=app.config",
-                "gone.txt=00=D"));
+                "gone.txt=00=D",
+                Serve("tray.sh", "echo") + "=R"));
 
             Assert.Equal("new", Local("changed.txt"));
             Assert.Equal(2000, File.GetLastWriteTime(Path.Combine(target, "same.txt")).Year);
@@ -52,6 +54,11 @@ namespace Tests
             Assert.Contains("value=\"2\"", Local("app.config"));
             Assert.Null(Local("gone.txt"));
             Assert.Empty(Directory.GetDirectories(target, "bak_*"));
+            using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+            {
+                Assert.Equal(Path.Combine(target, "tray.sh"), run.GetValue("tray"));
+                run.DeleteValue("tray");
+            }
         }
 
         [Fact]
