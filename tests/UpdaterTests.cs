@@ -27,7 +27,14 @@ namespace Tests
             return (bool)Dll.Call(updater, "SimpleGuiUpdater.Plugin", "Update", new object[] { new string[0], target, Files.Url(repository), "App" });
         }
 
-        private string Serve(string name, string text) => name + "=" + Files.Md5(File.ReadAllText(Files.Write(project, name, text)));
+        private string Serve(string name, string text)
+        {
+            Files.Write(project, name, text);
+            return name + "=" + Files.Md5(text);
+        }
+
+        private const string AppConfig = "<configuration><appSettings><add key=\"a\" value=\"1\" /></appSettings></configuration>";
+        private const string AppDiff = "<appSettings><AC><add key=\"a\" value=\"2\" /></AC></appSettings>";
 
         private string Local(string name) => File.Exists(Path.Combine(target, name)) ? File.ReadAllText(Path.Combine(target, name)) : null;
 
@@ -38,13 +45,13 @@ namespace Tests
             File.SetLastWriteTime(Files.Write(target, "same.txt", "same"), new DateTime(2000, 1, 1));
             Files.Write(target, "kept.txt", "mine");
             Files.Write(target, "gone.txt", "bye");
-            Files.Write(target, "app.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /></appSettings></configuration>");
+            Files.Write(target, "app.config", AppConfig);
 
             Assert.True(Update(
                 Serve("changed.txt", "new"),
                 Serve("same.txt", "same"),
                 Serve("kept.txt", "theirs") + "=K",
-                Serve("app.diff", "<appSettings><AC><add key=\"a\" value=\"2\" /></AC></appSettings>") + "=F=app.config",
+                Serve("app.diff", AppDiff) + "=F=app.config",
                 "gone.txt=00=D",
                 Serve("tray.sh", "echo") + "=R"));
 
@@ -65,9 +72,9 @@ namespace Tests
         public void UpdateRollsBackWhenAFileCannotBeDownloaded()
         {
             Files.Write(target, "a.txt", "old");
-            Files.Write(target, "app.config", "<configuration><appSettings><add key=\"a\" value=\"1\" /></appSettings></configuration>");
+            Files.Write(target, "app.config", AppConfig);
             Assert.False(Update(Serve("a.txt", "new"),
-                Serve("app.diff", "<appSettings><AC><add key=\"a\" value=\"2\" /></AC></appSettings>") + "=F=app.config",
+                Serve("app.diff", AppDiff) + "=F=app.config",
                 "missing.txt=00"));
             Assert.Equal("old", Local("a.txt"));
             Assert.Contains("value=\"1\"", Local("app.config"));
