@@ -76,24 +76,21 @@ namespace SimpleGuiUpdater
                 RegisterToStartup(list.StartupFiles, path);
                 list.ToDelete.ToList().ForEach(file => fileUpdate.DeleteFile(Path.Combine(path, file)));
 
-                if (changed.Count > 0)
+                bool updated = changed.Count > 0;
+                if (updated)
                 {
                     Execute(list.Executables, path);
-                    string version = null;
                     try
                     {
-                        version = webclient.DownloadString(baseurl + "/version.txt");
+                        fileUpdate.UpdateVersionInfo(webclient.DownloadString(baseurl + "/version.txt").Trim());
                     }
                     catch (WebException)
                     {
-                    }
-                    if (version != null)
-                    {
-                        fileUpdate.UpdateVersionInfo(version.Trim());
+                        // the project has no version.txt
                     }
                 }
                 fileUpdate.Cleanup();
-                return changed.Count > 0;
+                return updated;
             }
         }
 
