@@ -87,8 +87,8 @@ namespace Tests
             Assert.False(Update());
         }
 
-        private const string Config = "<configuration><appSettings><add key=\"a\" value=\"1\" /><add key=\"b\" value=\"2\" /></appSettings>"
-            + "<applicationSettings><X.Properties.Settings><setting name=\"s1\" serializeAs=\"String\"><value>one</value></setting></X.Properties.Settings></applicationSettings></configuration>";
+        private const string Config = "<configuration><appSettings><!-- keys --><add key=\"a\" value=\"1\" /><add key=\"b\" value=\"2\" /></appSettings>"
+            + "<applicationSettings><X.Properties.Settings><!-- settings --><setting name=\"s1\" serializeAs=\"String\"><value>one</value></setting></X.Properties.Settings></applicationSettings></configuration>";
 
         private XmlDocument Merge(string diff)
         {
@@ -105,7 +105,7 @@ namespace Tests
         public void AppSettingsDiffChangesRemovesAndAddsOnlyAppSettings()
         {
             XmlDocument merged = Merge("<appSettings><AC><add key=\"a\" value=\"10\" /></AC><RE><add key=\"b\" value=\"\" /></RE><AC><add key=\"c\" value=\"3\" /></AC></appSettings>");
-            Assert.Equal("<appSettings><add key=\"a\" value=\"10\" /><add key=\"c\" value=\"3\" /></appSettings>", Section(merged, "appSettings"));
+            Assert.Equal("<appSettings><!-- keys --><add key=\"a\" value=\"10\" /><add key=\"c\" value=\"3\" /></appSettings>", Section(merged, "appSettings"));
             Assert.Equal(Section(Original, "applicationSettings"), Section(merged, "applicationSettings"));
         }
 
@@ -114,9 +114,11 @@ namespace Tests
         {
             XmlDocument merged = Merge("<applicationSettings><X.Properties.Settings>"
                 + "<AC><setting name=\"s1\" serializeAs=\"String\"><value>uno</value></setting></AC>"
-                + "<AC><setting name=\"s2\" serializeAs=\"String\"><value>two</value></setting></AC></X.Properties.Settings></applicationSettings>");
-            Assert.Equal("<X.Properties.Settings><setting name=\"s1\" serializeAs=\"String\"><value>uno</value></setting>"
-                + "<setting name=\"s2\" serializeAs=\"String\"><value>two</value></setting></X.Properties.Settings>", merged.DocumentElement["applicationSettings"].InnerXml);
+                + "<AC><setting name=\"s2\" serializeAs=\"String\"><value>two</value></setting></AC>"
+                + "<AC><setting name=\"s3\" serializeAs=\"String\"><value /></setting></AC></X.Properties.Settings></applicationSettings>");
+            Assert.Equal("<X.Properties.Settings><!-- settings --><setting name=\"s1\" serializeAs=\"String\"><value>uno</value></setting>"
+                + "<setting name=\"s2\" serializeAs=\"String\"><value>two</value></setting>"
+                + "<setting name=\"s3\" serializeAs=\"String\"><value></value></setting></X.Properties.Settings>", merged.DocumentElement["applicationSettings"].InnerXml);
             Assert.Equal(Section(Original, "appSettings"), Section(merged, "appSettings"));
         }
 

@@ -44,15 +44,21 @@ namespace DllLoader
             // The result crosses back and must be serializable or MarshalByRefObject.
             Dll parentAccessor = GetDll(tempDom);
 
-            object res = Call(parentAccessor, dll, typename, method, parameters);
-
-            // Unload failures are ignored so the result still returns.
+            object res;
             try
             {
-                AppDomain.Unload(tempDom);
+                res = Call(parentAccessor, dll, typename, method, parameters);
             }
-            catch
+            finally
             {
+                // Unload failures are ignored so the result still returns.
+                try
+                {
+                    AppDomain.Unload(tempDom);
+                }
+                catch
+                {
+                }
             }
 
             return res;

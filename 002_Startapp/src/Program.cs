@@ -102,8 +102,7 @@ namespace Startapp
 
         static void Log(string format, params object[] arg)
         {
-            // A message containing braces and no arguments will throw here.
-            var line = string.Format(format, arg);
+            var line = arg.Length == 0 ? format : string.Format(format, arg);
             Console.WriteLine(line);
             try
             {

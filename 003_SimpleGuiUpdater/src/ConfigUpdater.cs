@@ -68,7 +68,7 @@ namespace SimpleGuiUpdater
                             {
                                 if (uroven4.Name.ToLower() == "value")
                                 {
-                                    s_hodnota = uroven4.FirstChild.Value;
+                                    s_hodnota = uroven4.InnerText;
                                 }
                             }
                             rozdielconf.Add(s_clenotvory, new Difkey(uroven3.Name, s_hodnota, s_serializeas));
@@ -94,6 +94,7 @@ namespace SimpleGuiUpdater
                     {
                         foreach (XmlNode uroven2 in node.ChildNodes.Cast<XmlNode>().ToList())
                         {
+                            if (uroven2.NodeType != XmlNodeType.Element) continue;
                             s_clenotvory = uroven2.Attributes["key"].Value;
                             if (rozdielconf.TryGetValue(s_clenotvory, out key))
                             {
@@ -131,6 +132,7 @@ namespace SimpleGuiUpdater
                     {
                         foreach (XmlNode uroven2 in node.FirstChild.Cast<XmlNode>().ToList())
                         {
+                            if (uroven2.NodeType != XmlNodeType.Element) continue;
                             s_clenotvory = uroven2.Attributes["name"].Value;
                             if (rozdielconf.TryGetValue(s_clenotvory, out key))
                             {
@@ -180,6 +182,7 @@ namespace SimpleGuiUpdater
             catch (Exception E)
             {
                 StringLogger.Logger.Error("Config file save error: {0}", E.Message);
+                throw;
             }
         }
 

@@ -44,7 +44,7 @@ namespace SimpleGuiUpdater
             {
                 DirectoryInfo dInfo = new DirectoryInfo(fullPath);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                dSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+                dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
                 dInfo.SetAccessControl(dSecurity);
             }
             catch (Exception E)
@@ -197,7 +197,7 @@ namespace SimpleGuiUpdater
             }
             catch (Exception E)
             {
-                StringLogger.Logger.Warning(E.Message);
+                StringLogger.Logger.Warning("{0}", E.Message);
             }
         }
     }

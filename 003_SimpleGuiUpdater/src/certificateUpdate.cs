@@ -179,7 +179,7 @@ namespace SimpleGuiUpdater
                                 Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey,
                                 CryptoKeySecurity = rsaOld.CspKeyContainerInfo.CryptoKeySecurity
                             };
-                            IdentityReference self = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                            IdentityReference self = WindowsIdentity.GetCurrent().User;
                             cspParams.CryptoKeySecurity.AddAccessRule(new CryptoKeyAccessRule(self, CryptoKeyRights.GenericRead, AccessControlType.Allow));
                             StringLogger.Logger.Info("- cspParams added access rule");
 

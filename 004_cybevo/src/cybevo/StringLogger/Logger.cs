@@ -29,7 +29,7 @@ namespace cybevo.StringLogger
         static int highestlevel = (int)LogLevelFilter.OFF;
         private static void Log(LogLevelFilter level, string format, params object[] arg)
         {
-            if (LogLevel < (int)level) return;
+            if (LogLevel < (int)level || LogLevel == (int)LogLevelFilter.OFF) return;
             lock (log)
             {
                 if (highestlevel > (int)level) highestlevel = (int)level; ;
