@@ -30,9 +30,9 @@ namespace Tests
                 "gone.txt==D",
                 "../outside.txt=77"));
 
-            using (WebClient www = new WebClient())
+            using (WebClient webclient = new WebClient())
             {
-                FileList files = FileList.Load(www, Files.Url(list), new MD5String(), dir);
+                FileList files = FileList.Load(webclient, Files.Url(list), new MD5String(), dir);
 
                 Assert.Equal(new[] { "same.txt", "setup.exe", "old.exe", "server.pfx", "ca.cer", "app.diff", "tray.exe", "gone.txt" }, files.Select(f => f.Name));
                 Assert.Equal(files.Skip(1).Take(6), files.ChangedFiles);
@@ -46,7 +46,7 @@ namespace Tests
                 Assert.Equal("old.exe: [22], Local: [" + Files.Md5("old") + "] (XN)", files[2].ToString());
 
                 string rows = Files.Write(dir, "rows.txt", string.Join("\n", files.Select(f => f.getUpdaterRow())));
-                FileList again = FileList.Load(www, Files.Url(rows), new MD5String(), dir);
+                FileList again = FileList.Load(webclient, Files.Url(rows), new MD5String(), dir);
                 Assert.Equal(files.Select(f => f.getUpdaterRow()), again.Select(f => f.getUpdaterRow()));
                 Assert.Equal(8443, again[3].PortToBind);
             }
@@ -63,8 +63,8 @@ namespace Tests
         [Fact]
         public void FileListIsNullWhenTheListCannotBeRead()
         {
-            using (WebClient www = new WebClient())
-                Assert.Null(FileList.Load(www, Files.Url(Path.Combine(Files.NewFolder(), "filelist.txt")), new MD5String(), "."));
+            using (WebClient webclient = new WebClient())
+                Assert.Null(FileList.Load(webclient, Files.Url(Path.Combine(Files.NewFolder(), "filelist.txt")), new MD5String(), "."));
         }
 
         [Fact]

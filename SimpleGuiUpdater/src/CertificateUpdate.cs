@@ -123,7 +123,7 @@ namespace SimpleGuiUpdater
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono/httplistener");
                 Directory.CreateDirectory(dir);
                 string certfile = Path.Combine(dir, $"{portToBind}.cer");
-                string pfxFile = Path.Combine(dir, $"{portToBind}.pvk");
+                string pvkFile = Path.Combine(dir, $"{portToBind}.pvk");
 
                 if (!File.Exists(certfile))
                 {
@@ -132,12 +132,12 @@ namespace SimpleGuiUpdater
                     StringLogger.Logger.Info($"- created {certfile}");
                 }
 
-                if (!File.Exists(pfxFile))
+                if (!File.Exists(pvkFile))
                 {
                     RSACryptoServiceProvider rsa = cert.PrivateKey as RSACryptoServiceProvider;
                     byte[] privateKeyBin = RSATools.ExportPrivateKeyMono(rsa);
-                    File.WriteAllBytes(pfxFile, privateKeyBin);
-                    StringLogger.Logger.Info($"- created {pfxFile}");
+                    File.WriteAllBytes(pvkFile, privateKeyBin);
+                    StringLogger.Logger.Info($"- created {pvkFile}");
                 }
             }
             catch (Exception E)

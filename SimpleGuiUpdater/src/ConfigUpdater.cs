@@ -32,10 +32,10 @@ namespace SimpleGuiUpdater
             XmlDocument difConf = new XmlDocument();
             difConf.Load(DifFileName);
 
-            processConfig1(readConf, difConf, ConfigFileName);
+            ApplyDiff(readConf, difConf, ConfigFileName);
         }
 
-        private static void processConfig1(XmlDocument readconf, XmlDocument difconf, string outFileName)
+        private static void ApplyDiff(XmlDocument readconf, XmlDocument difconf, string outFileName)
         {
             Dictionary<string, Difkey> rozdielconf = ReadDiffFile(difconf);
             ProcessConfigFile(readconf, rozdielconf, outFileName, difconf.DocumentElement.Name.ToLower());

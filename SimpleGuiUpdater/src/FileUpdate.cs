@@ -160,9 +160,9 @@ namespace SimpleGuiUpdater
             }
         }
 
-        public static void CleanupOlder(string basepth)
+        public static void CleanupOlder(string basepath)
         {
-            string[] dirs = Directory.GetDirectories(basepth, "bak_*", SearchOption.TopDirectoryOnly);
+            string[] dirs = Directory.GetDirectories(basepath, "bak_*", SearchOption.TopDirectoryOnly);
             foreach (string s in dirs)
             {
                 try

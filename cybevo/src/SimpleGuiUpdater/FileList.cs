@@ -10,14 +10,14 @@ namespace SimpleGuiUpdater
 {
     public class FileList : List<FileItem>
     {
-        public static FileList Load(WebClient www, string url, IChecksumString Checksum, string BasePath)
+        public static FileList Load(WebClient webclient, string url, IChecksumString Checksum, string BasePath)
         {
             FileList list = new FileList();
 
             try
             {
                 string baseFull = Path.GetFullPath(string.IsNullOrEmpty(BasePath) ? "." : BasePath);
-                using (StreamReader sr = new StreamReader(www.OpenRead(url)))
+                using (StreamReader sr = new StreamReader(webclient.OpenRead(url)))
                 {
                     string line;
                     while ((line = sr.ReadLine()) != null)

@@ -22,10 +22,10 @@ namespace UpdaterLib
         public int? PortToBind { get; set; } = null;
 
         public FileItem() {}
-        public FileItem(string name, string chechksum)
+        public FileItem(string name, string checksum)
         {
             this.Name = name;
-            this.Checksum = chechksum;
+            this.Checksum = checksum;
         }
 
         public override string ToString()
@@ -65,10 +65,10 @@ namespace UpdaterLib
         public bool Vybrane { get; set; }
 
         public FileItemForGrid() { }
-        public FileItemForGrid(string name, string chechksum, bool inDirectory, bool inPreviousList)
+        public FileItemForGrid(string name, string checksum, bool inDirectory, bool inPreviousList)
         {
             this.Name = name;
-            this.Checksum = chechksum;
+            this.Checksum = checksum;
             this.Vybrane = false;
             this.InDirectory = inDirectory;
             this.InPreviousList = inPreviousList;
