@@ -65,7 +65,7 @@ namespace SimpleGuiUpdater
                     return IsBindedMono(thumbprint, port.Value);
 
                 var instance = new CertificateBindingConfiguration();
-                var endPoint = new IPEndPoint(IPAddress.Parse("0.0.0.0"), port.Value);
+                var endPoint = new IPEndPoint(IPAddress.Any, port.Value);
                 var currentBindings = instance.Query(endPoint);
                 if (!currentBindings.Any(c => c.Thumbprint == thumbprint))
                     return false;
@@ -204,7 +204,7 @@ namespace SimpleGuiUpdater
                     {
                         StringLogger.Logger.Info("- Going to bind to port {0}", portToBind);
                         var instance = new CertificateBindingConfiguration();
-                        var endPoint = new IPEndPoint(IPAddress.Parse("0.0.0.0"), portToBind.Value);
+                        var endPoint = new IPEndPoint(IPAddress.Any, portToBind.Value);
                         string certificateThumbprint = cert.Thumbprint.Replace(" ", "").Trim().ToUpper();
                         var currentBindings = instance.Query(endPoint);
                         StringLogger.Logger.Info("- Thumbprint: {0}", certificateThumbprint);

@@ -38,7 +38,6 @@ namespace UpdaterLib
         {
             const string splitChar = "=";
 
-            string row = "";
             string controlchar = ((this.ExecuteAfterUpdate ? "X" : "") + (this.ExecuteOnlyNew ? "N" : "") + (this.KeepIfExists ? "K" : "") +
                                      (this.RegisterToStartup ? "R" : "") + (this.ConfigUpdate ? "F" : "") + (this.IsCertificate ? "C" : "") +
                                      (this.IsRootCertificate ? "T" : "") + (this.BindToPort ? "B" : "") + (this.DeleteIt ? "D" : ""));
@@ -50,9 +49,7 @@ namespace UpdaterLib
 
             string param = string.IsNullOrEmpty(this.Parameter) ? "" : splitChar + this.Parameter;
 
-            row = this.Name + splitChar + this.Checksum + controlchar + param;
-
-            return row;
+            return this.Name + splitChar + this.Checksum + controlchar + param;
         }
 
     }

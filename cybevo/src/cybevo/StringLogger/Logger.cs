@@ -32,7 +32,7 @@ namespace cybevo.StringLogger
             if (LogLevel < (int)level || LogLevel == (int)LogLevelFilter.OFF) return;
             lock (log)
             {
-                if (highestlevel > (int)level) highestlevel = (int)level; ;
+                if (highestlevel > (int)level) highestlevel = (int)level;
                 string logline = String.Format(format, arg);
                 log.Add(logline);
                 logline = "Updater " + logline;
