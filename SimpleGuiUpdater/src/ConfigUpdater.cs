@@ -37,15 +37,15 @@ namespace SimpleGuiUpdater
 
         private static void ApplyDiff(XmlDocument readconf, XmlDocument difconf, string outFileName)
         {
-            Dictionary<string, Difkey> rozdielconf = ReadDiffFile(difconf);
-            ProcessConfigFile(readconf, rozdielconf, outFileName, difconf.DocumentElement.Name.ToLower());
+            Dictionary<string, Difkey> changes = ReadDiffFile(difconf);
+            ProcessConfigFile(readconf, changes, outFileName, difconf.DocumentElement.Name.ToLower());
         }
 
         private static Dictionary<string, Difkey> ReadDiffFile(XmlDocument difconf)
         {
-            Dictionary<string, Difkey> rozdielconf = new Dictionary<string, Difkey>();
-            string s_clenotvory = "";
-            string s_hodnota = "";
+            Dictionary<string, Difkey> changes = new Dictionary<string, Difkey>();
+            string s_key = "";
+            string s_value = "";
             string s_serializeas = "";
             foreach (XmlNode node in difconf.DocumentElement.ChildNodes)
             {
@@ -53,36 +53,36 @@ namespace SimpleGuiUpdater
                 {
                     if (difconf.DocumentElement.Name.ToLower() == "appsettings")
                     {
-                        s_clenotvory = node.FirstChild.Attributes["key"].Value;
-                        s_hodnota = node.FirstChild.Attributes["value"].Value;
-                        rozdielconf.Add(s_clenotvory, new Difkey(node.Name, s_hodnota, s_serializeas));
+                        s_key = node.FirstChild.Attributes["key"].Value;
+                        s_value = node.FirstChild.Attributes["value"].Value;
+                        changes.Add(s_key, new Difkey(node.Name, s_value, s_serializeas));
                     }
                     if (difconf.DocumentElement.Name.ToLower() == "applicationsettings"
                             && node.HasChildNodes)
                     {
-                        foreach (XmlNode uroven3 in node)
+                        foreach (XmlNode change in node)
                         {
-                            s_clenotvory = uroven3.FirstChild.Attributes["name"].Value;
-                            s_serializeas = uroven3.FirstChild.Attributes["serializeAs"].Value;
-                            foreach (XmlNode uroven4 in uroven3.FirstChild.ChildNodes)
+                            s_key = change.FirstChild.Attributes["name"].Value;
+                            s_serializeas = change.FirstChild.Attributes["serializeAs"].Value;
+                            foreach (XmlNode value in change.FirstChild.ChildNodes)
                             {
-                                if (uroven4.Name.ToLower() == "value")
+                                if (value.Name.ToLower() == "value")
                                 {
-                                    s_hodnota = uroven4.InnerText;
+                                    s_value = value.InnerText;
                                 }
                             }
-                            rozdielconf.Add(s_clenotvory, new Difkey(uroven3.Name, s_hodnota, s_serializeas));
+                            changes.Add(s_key, new Difkey(change.Name, s_value, s_serializeas));
                         }
                     }
                 }
             }
-            return rozdielconf;
+            return changes;
         }
 
-        private static void ProcessConfigFile(XmlDocument readconf, Dictionary<string, Difkey> rozdielconf, string outFileName, string section)
+        private static void ProcessConfigFile(XmlDocument readconf, Dictionary<string, Difkey> changes, string outFileName, string section)
         {
             Difkey key;
-            string s_clenotvory;
+            string s_key;
 
             foreach (XmlNode node in readconf.DocumentElement.ChildNodes)
             {
@@ -92,27 +92,27 @@ namespace SimpleGuiUpdater
                 {
                     if (node.HasChildNodes)
                     {
-                        foreach (XmlNode uroven2 in node.ChildNodes.Cast<XmlNode>().ToList())
+                        foreach (XmlNode option in node.ChildNodes.Cast<XmlNode>().ToList())
                         {
-                            if (uroven2.NodeType != XmlNodeType.Element) continue;
-                            s_clenotvory = uroven2.Attributes["key"].Value;
-                            if (rozdielconf.TryGetValue(s_clenotvory, out key))
+                            if (option.NodeType != XmlNodeType.Element) continue;
+                            s_key = option.Attributes["key"].Value;
+                            if (changes.TryGetValue(s_key, out key))
                             {
                                 if (key.codeOfChange == "AC")
                                 {
-                                    uroven2.Attributes["value"].Value = key.valueOfChange;
+                                    option.Attributes["value"].Value = key.valueOfChange;
                                 }
 
                                 if (key.codeOfChange == "RE")
                                 {
-                                    uroven2.ParentNode.RemoveChild(uroven2);
+                                    option.ParentNode.RemoveChild(option);
                                 }
                                 key.OK = true;
-                                rozdielconf[s_clenotvory] = key;
+                                changes[s_key] = key;
                             }
                         }
                     }
-                    foreach (KeyValuePair<string, Difkey> entry in rozdielconf)
+                    foreach (KeyValuePair<string, Difkey> entry in changes)
                     {
                         if (!entry.Value.OK)
                         {
@@ -130,33 +130,33 @@ namespace SimpleGuiUpdater
                 {
                     if (node.HasChildNodes)
                     {
-                        foreach (XmlNode uroven2 in node.FirstChild.Cast<XmlNode>().ToList())
+                        foreach (XmlNode setting in node.FirstChild.Cast<XmlNode>().ToList())
                         {
-                            if (uroven2.NodeType != XmlNodeType.Element) continue;
-                            s_clenotvory = uroven2.Attributes["name"].Value;
-                            if (rozdielconf.TryGetValue(s_clenotvory, out key))
+                            if (setting.NodeType != XmlNodeType.Element) continue;
+                            s_key = setting.Attributes["name"].Value;
+                            if (changes.TryGetValue(s_key, out key))
                             {
                                 if (key.codeOfChange == "AC")
                                 {
-                                    foreach (XmlNode uroven3 in uroven2.ChildNodes)
+                                    foreach (XmlNode value in setting.ChildNodes)
                                     {
-                                        if (uroven3.Name.ToLower() == "value")
+                                        if (value.Name.ToLower() == "value")
                                         {
-                                            uroven3.InnerText = key.valueOfChange;
+                                            value.InnerText = key.valueOfChange;
                                         }
                                     }
                                 }
 
                                 if (key.codeOfChange == "RE")
                                 {
-                                    uroven2.ParentNode.RemoveChild(uroven2);
+                                    setting.ParentNode.RemoveChild(setting);
                                 }
                                 key.OK = true;
-                                rozdielconf[s_clenotvory] = key;
+                                changes[s_key] = key;
                             }
                         }
                     }
-                    foreach (KeyValuePair<string, Difkey> entry in rozdielconf)
+                    foreach (KeyValuePair<string, Difkey> entry in changes)
                     {
                         if (!entry.Value.OK)
                         {
