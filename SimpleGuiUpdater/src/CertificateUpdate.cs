@@ -210,8 +210,8 @@ namespace SimpleGuiUpdater
                         StringLogger.Logger.Info("- Thumbprint: {0}", certificateThumbprint);
                         if (!currentBindings.Any(c => c.Thumbprint == certificateThumbprint))
                         {
-                            bool bounded = instance.Bind(new CertificateBinding(certificateThumbprint, StoreName.My, endPoint, Guid.Empty, null));
-                            StringLogger.Logger.Info("- {0} binded to port {1} => {2}", certificateThumbprint, portToBind, bounded);
+                            bool bound = instance.Bind(new CertificateBinding(certificateThumbprint, StoreName.My, endPoint, Guid.Empty, null));
+                            StringLogger.Logger.Info("- {0} binded to port {1} => {2}", certificateThumbprint, portToBind, bound);
                         }
                     }
 
